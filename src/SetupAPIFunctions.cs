@@ -84,6 +84,7 @@ namespace WUDriverInstallWrapper
             }
         }
         //Setup API Delegate
+        [UnmanagedFunctionPointer(CallingConvention.Winapi, SetLastError = true)]
         private delegate UInt64 UpdateDriverForPlugAndPlayDevicesDelegate
                                                 (IntPtr parentWindow,
                                                 string hardwareId,
