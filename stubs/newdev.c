@@ -68,7 +68,7 @@ int UpdateDriverForPlugAndPlayDevicesA(void *hwndParent, const char *HardwareId,
     const char *inf_name = base_name(FullInfPath);
     char *inf_path, *inf, *devices = NULL, *line, *next;
     FILE *out;
-    int found = 0;
+    unsigned code = ERROR_NO_SUCH_DEVINST;
 
     (void)hwndParent;
     if (InstallFlags & ~INSTALLFLAG_ALL)
@@ -92,31 +92,26 @@ int UpdateDriverForPlugAndPlayDevicesA(void *hwndParent, const char *HardwareId,
         next = line + length + strspn(line + length, "\r\n");
         if (id_length != strlen(HardwareId) || strncasecmp(line, HardwareId, id_length) != 0)
             continue;
-        found = 1;
         if (!strcasestr(inf, HardwareId) ||
             (!(InstallFlags & INSTALLFLAG_FORCE) && line[id_length] == '\t' &&
              length - id_length - 1 == strlen(inf_name) &&
-             strncasecmp(line + id_length + 1, inf_name, strlen(inf_name)) == 0)) {
-            free(inf);
-            free(devices);
-            return fail(ERROR_NO_MORE_ITEMS);
+             strncasecmp(line + id_length + 1, inf_name, strlen(inf_name)) == 0))
+            code = ERROR_NO_MORE_ITEMS;
+        else if (!(out = fopen(devices_path, "wb")))
+            code = errno;
+        else {
+            /* Rewrite the list with this device's line recording the INF. */
+            fwrite(devices, 1, line - devices, out);
+            fprintf(out, "%.*s\t%s\n%s", (int)id_length, line, inf_name, next);
+            fclose(out);
+            code = 0;
         }
-        /* Rewrite the list with this device's line recording the INF. */
-        out = fopen(devices_path, "wb");
-        if (!out) {
-            free(inf);
-            free(devices);
-            return fail(errno);
-        }
-        fwrite(devices, 1, line - devices, out);
-        fprintf(out, "%.*s\t%s\n%s", (int)id_length, line, inf_name, next);
-        fclose(out);
         break;
     }
     free(inf);
     free(devices);
-    if (!found)
-        return fail(ERROR_NO_SUCH_DEVINST);
+    if (code)
+        return fail(code);
     if (bRebootRequired)
         *bRebootRequired = 0;
     return 1;
