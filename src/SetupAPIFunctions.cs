@@ -30,7 +30,7 @@ namespace WUDriverInstallWrapper
             //Call Setup API
             IntPtr libraryHandle;
             IntPtr functionAddress;
-            UInt64 result;
+            int result;
 
             //Load Library
             libraryHandle = LoadLibrary("newdev.dll");
@@ -85,7 +85,7 @@ namespace WUDriverInstallWrapper
         }
         //Setup API Delegate
         [UnmanagedFunctionPointer(CallingConvention.Winapi, SetLastError = true)]
-        private delegate UInt64 UpdateDriverForPlugAndPlayDevicesDelegate
+        private delegate int UpdateDriverForPlugAndPlayDevicesDelegate
                                                 (IntPtr parentWindow,
                                                 string hardwareId,
                                                 string fullInfPath,
