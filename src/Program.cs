@@ -114,8 +114,10 @@ namespace WUDriverInstallWrapper
                 // ends only that device's loop.
                 foreach (string FileToInstall in Directory.GetFiles(".\\", "*.inf"))
                 {
-                    //Get Flags
-                    SetupAPIFunctions.INSTALLFLAG childFlags = (SetupAPIFunctions.INSTALLFLAG)Convert.ToUInt32(XMLChildDevice.GetAttribute("Flags"));
+                    //Get Flags: a missing or non-numeric attribute leaves them at NONE
+                    uint parsedChildFlags;
+                    UInt32.TryParse(XMLChildDevice.GetAttribute("Flags"), out parsedChildFlags);
+                    SetupAPIFunctions.INSTALLFLAG childFlags = (SetupAPIFunctions.INSTALLFLAG)parsedChildFlags;
 
 
                     Console.WriteLine("Attempting to Update " + XMLChildDevice.GetAttribute("HardwareID") + 
